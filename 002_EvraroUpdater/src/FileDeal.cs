@@ -1,12 +1,12 @@
 /*
  * Gathers file metadata for an updater, moves files, and encrypts files with a password. Directory
- * walks build relative keys by removing a root path plus a backslash. That key form appears in the
- * File entries GetFileList produces, in GetFilesFromXml output and in the ProVerItem dictionaries,
- * so these only line up when callers pass the same root. IsLackFile compares the saved
- * fileList.xml with a fresh JSON scan of the folder, while FindFiles and FindFileList first seed a
- * ProVerItem dictionary with empty placeholders and then fill it with compressed bytes. CreateBat
- * and UpdateBat turn a staging folder into a copy-and-delete batch script, and EncryptFile and
- * DecryptFile share one file layout, key derivation and marker.
+ * walks build relative keys by removing a root path plus the directory separator. That key form
+ * appears in the File entries GetFileList produces, in GetFilesFromXml output and in the ProVerItem
+ * dictionaries, so these only line up when callers pass the same root. IsLackFile compares the
+ * saved fileList.xml with a fresh JSON scan of the folder, while FindFiles and FindFileList first
+ * seed a ProVerItem dictionary with empty placeholders and then fill it with compressed bytes.
+ * CreateBat and UpdateBat turn a staging folder into a copy-and-delete batch script, and
+ * EncryptFile and DecryptFile share one file layout, key derivation and marker.
  */
 using System.IO;
 using System.Security.Cryptography;
@@ -76,9 +76,9 @@ namespace Evraro.Updater
 
         /// <summary>
         /// Builds XML File elements with no root, emitting subfolders before the files of the
-        /// folder itself. Key is the full path with rootPath plus a backslash removed: rootPath
-        /// C:\App and file C:\App\bin\a.dll give bin\a.dll, so rootPath must not end in a
-        /// separator. Version joins the four file version parts, Date uses invariant yyyy/MM/dd
+        /// folder itself. Key is the full path with rootPath plus the directory separator removed:
+        /// rootPath C:\App and file C:\App\bin\a.dll give bin\a.dll, so rootPath must not end in
+        /// a separator. Version joins the four file version parts, Date uses invariant yyyy/MM/dd
         /// HH:mm:ss, and the MD5 step reads every file in full.
         /// </summary>
         public static string GetFileList(DirectoryInfo dirInfo, string rootPath)
@@ -100,7 +100,7 @@ namespace Evraro.Updater
                 fileVersion = FileVersionInfo.GetVersionInfo(item.FullName);
 
                 fileListStr += string.Format("<File Key=\"{0}\" Version=\"{1}\" Date=\"{2}\" Size=\"{3}\" MD5=\"{4}\" />", 
-                    item.FullName.Replace(rootPath + "\\", ""),
+                    item.FullName.Replace(rootPath + Path.DirectorySeparatorChar, ""),
                     fileVersion.FileMajorPart.ToString()+"."+ fileVersion.FileMinorPart.ToString() + "." + fileVersion.FileBuildPart.ToString()+ "." + fileVersion.FilePrivatePart.ToString(),
                     item.LastWriteTime.ToString("yyyy/MM/dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo),
                     item.Length,
@@ -136,7 +136,7 @@ namespace Evraro.Updater
                 // The key strips the folder the file sits in rather than rootPath, so at every
                 // depth it is the bare file name.
                 fileListStr += "{" +
-                    "\"Key\":\"" + item.FullName.Replace(dirInfo.FullName + "\\", "") + "\"," +
+                    "\"Key\":\"" + item.FullName.Replace(dirInfo.FullName + Path.DirectorySeparatorChar, "") + "\"," +
                     "\"Version\":\"" + fileVersion.FileMajorPart.ToString() + "." + fileVersion.FileMinorPart.ToString() + "." + fileVersion.FileBuildPart.ToString() + "." + fileVersion.FilePrivatePart.ToString() + "\"," +
                     "\"Date\":\"" + item.LastWriteTime.ToString("yyyy/MM/dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo) + "\"," +
                     "\"Size\":\"" + item.Length + "\"," +
@@ -273,37 +273,11 @@ namespace Evraro.Updater
 
             foreach (FileItem newItem in newFileItems)
             {
-                // Every saved entry is checked against every scanned entry. Its name is added once
-                // for each scanned entry with a different name, a different date, a different MD5,
-                // or a different version when date and MD5 match, so the same name can appear more
-                // than once.
-                foreach (FileItem OldItem in oldFileItems)
+                // A saved entry is reported once, when no scanned entry of its name has the same
+                // date, MD5 and version.
+                if (!oldFileItems.Exists(OldItem => newItem.Name == OldItem.Name && newItem.Date == OldItem.Date && newItem.Md5 == OldItem.Md5 && newItem.Version == OldItem.Version))
                 {
-                    if (newItem.Name == OldItem.Name)
-                    {
-                        if (newItem.Date == OldItem.Date)
-                        {
-                            if (newItem.Md5 == OldItem.Md5)
-                            {
-                                if (newItem.Version != OldItem.Version)
-                                {
-                                    diffFiles.Add(newItem.Name);
-                                }
-                            }
-                            else
-                            {
-                                diffFiles.Add(newItem.Name);
-                            }
-                        }
-                        else
-                        {
-                            diffFiles.Add(newItem.Name);
-                        }
-                    }
-                    else
-                    {
-                        diffFiles.Add(newItem.Name);
-                    }
+                    diffFiles.Add(newItem.Name);
                 }
             }
             
@@ -370,7 +344,7 @@ namespace Evraro.Updater
 
                 foreach (FileInfo item in fileArr)
                 {
-                    filesList.Add(item.FullName.Replace(path + "\\", ""));
+                    filesList.Add(item.FullName.Replace(path + Path.DirectorySeparatorChar, ""));
                 }
             }
             catch (Exception e)
@@ -413,7 +387,7 @@ namespace Evraro.Updater
 
                 foreach (FileInfo item in fileArr)
                 {
-                    filesList.Add(item.FullName.Replace(path + "\\", ""), item.Length);
+                    filesList.Add(item.FullName.Replace(path + Path.DirectorySeparatorChar, ""), item.Length);
                 }
             }
             catch (Exception e)
@@ -482,7 +456,7 @@ namespace Evraro.Updater
                     {
                         continue;
                     }
-                    item.FileInfos[fi.FullName.Replace(path + "\\", "")] = Encryption.ZipCompress(data);
+                    item.FileInfos[fi.FullName.Replace(path + Path.DirectorySeparatorChar, "")] = Encryption.ZipCompress(data);
                 }
             }
 
@@ -519,7 +493,7 @@ namespace Evraro.Updater
                 {
                     continue;
                 }
-                item.FileListInfos[fi.FullName.Replace(path + "\\", "")] = Encryption.ZipCompress(data);
+                item.FileListInfos[fi.FullName.Replace(path + Path.DirectorySeparatorChar, "")] = Encryption.ZipCompress(data);
             }
             
             return item.FileListInfos;
@@ -653,7 +627,7 @@ namespace Evraro.Updater
 
                 foreach (DirectoryInfo item in dirInfo.GetDirectories())
                 {
-                    string desSubPath = desPath + "\\" + item.FullName.Replace(srcPath + "\\", "");
+                    string desSubPath = desPath + "\\" + item.FullName.Replace(srcPath + Path.DirectorySeparatorChar, "");
                     
                     if (!Directory.Exists(desSubPath))
                         Directory.CreateDirectory(desSubPath);

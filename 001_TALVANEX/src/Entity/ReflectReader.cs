@@ -683,8 +683,9 @@ namespace TALVANEX.Entity
             object dataItem = null;
             try
             {
-                Type objType = obj.GetType();
+                Type objType = pi.PropertyType;
                 IDictionary idict = pi.GetValue(obj, null) as IDictionary;
+                object child = Activator.CreateInstance(objType);
                 foreach (PropertyInfo temPi in objType.GetProperties())
                 {
                     if (temPi.PropertyType.IsValueType || temPi.PropertyType == typeof(byte))
@@ -693,7 +694,7 @@ namespace TALVANEX.Entity
                         {
                             if (!GetDataFromByte("Value", temPi.PropertyType.Name, out dataItem, out errMsg))
                                 return false;
-                            temPi.SetValue(obj, dataItem, null);
+                            temPi.SetValue(child, dataItem, null);
                         }
                         continue;
                     }
@@ -703,7 +704,7 @@ namespace TALVANEX.Entity
                         {//如果在非值类型的情况下 返回调用失败提示语 再检测第1级子属性可以判断是什么类型的错误
                             if (!GetDataFromByte("Value", temPi.PropertyType.Name, out dataItem, out errMsg))
                                 return false;
-                            temPi.SetValue(obj, dataItem, null);
+                            temPi.SetValue(child, dataItem, null);
                         }
                         continue;
                     }
@@ -712,7 +713,7 @@ namespace TALVANEX.Entity
                         IDictionary dict = null;
                         if (!SetEnumDictionaryType(temPi.PropertyType, out dict, out errMsg))
                             return false;
-                        temPi.SetValue(obj, dict, null);
+                        temPi.SetValue(child, dict, null);
                         continue;
                     }
                     else if (temPi.PropertyType.Name == typeof(List<>).Name)
@@ -720,7 +721,7 @@ namespace TALVANEX.Entity
                         IList lcs = null;
                         if (!SetEnumListType(temPi.PropertyType, out lcs, out errMsg))
                             return false;
-                        temPi.SetValue(obj, lcs, null);
+                        temPi.SetValue(child, lcs, null);
                         continue;
                     }//为类对象
                     else if (temPi.PropertyType.IsClass && !temPi.PropertyType.IsGenericType && !temPi.PropertyType.IsEnum && !temPi.PropertyType.IsArray)
@@ -728,7 +729,7 @@ namespace TALVANEX.Entity
                         object rcls = null;
                         if (!SetEnumClassType(temPi.PropertyType, out rcls, out errMsg))
                             return false;
-                        temPi.SetValue(obj, rcls, null);
+                        temPi.SetValue(child, rcls, null);
                         continue;
                     }
                     else
@@ -737,6 +738,7 @@ namespace TALVANEX.Entity
                         return false;
                     }
                 }
+                pi.SetValue(obj, child, null);
             }
             catch (Exception ex)
             {
@@ -804,9 +806,10 @@ namespace TALVANEX.Entity
                 {
                     retValue = this.ReadUInt64(ref error);
                 }
-                else if (objStr == "Single")//单精度浮点数
+                else if (objStr == "Single")//单精度浮点数,按写入的(整数部分,小数部分)读取
                 {
-                    retValue = this.ReadDouble(ref error);
+                    int whole = this.ReadInt32(ref error);
+                    retValue = float.Parse(whole + "." + this.ReadInt32(ref error), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 else if (objStr == "Double")//双精度浮点数
                 {

@@ -1096,10 +1096,9 @@ namespace TALVANEX.Entity
                     string[] numArray = tmp.ToString().Split('.');
                     WriteInt32(int.Parse(numArray[0]));
                     // A float whose string form has no '.' (such as 5f, which prints as "5") gives
-                    // a one-element array, so this index throws and the catch turns it into a
-                    // failed write. The integer and fraction parts are parsed under the current
-                    // culture.
-                    WriteInt32(int.Parse(numArray[1]));
+                    // a one-element array and is written with 0 after the point. The integer and
+                    // fraction parts are parsed under the current culture.
+                    WriteInt32(numArray.Length > 1 ? int.Parse(numArray[1]) : 0);
                 }
                 else if (type == typeof(double))
                 {

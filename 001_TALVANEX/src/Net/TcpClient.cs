@@ -160,7 +160,8 @@ namespace TALVANEX.Net
                     // 开始处理消息
                     ReflectReader manage = new ReflectReader(data1);
 
-                    ThreadPool.QueueUserWorkItem(o => FileReceive(msgId, manage));
+                    // Handled here, in arrival order, so that the chunks of a file are written in turn.
+                    FileReceive(msgId, manage);
 
                     if (StreamManage.Available == 0)
                     {
