@@ -1,0 +1,120 @@
+using System;
+using System.IO;
+using System.Linq;
+using Evraro;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tests
+{
+    public class DeployTests
+    {
+        const string Ndp = @"SOFTWARE\Microsoft\NET Framework Setup\NDP";
+
+        // The keys that Windows always has, made here as the host's state.
+        static void WithNdp(string[] versions, Action body)
+        {
+            Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion").Close();
+            bool made = Registry.LocalMachine.OpenSubKey(Ndp) == null;
+            RegistryKey ndp = Registry.LocalMachine.CreateSubKey(Ndp);
+            foreach (string v in versions)
+                ndp.CreateSubKey(v).Close();
+            try
+            {
+                body();
+            }
+            finally
+            {
+                foreach (string v in versions)
+                    ndp.DeleteSubKeyTree(v, false);
+                ndp.Close();
+                if (made)
+                    Registry.LocalMachine.DeleteSubKeyTree(Ndp, false);
+            }
+        }
+
+        [Fact]
+        public void ProductEntryAndNetVersion()
+        {
+            WithNdp(new[] { "v2.0.50727", "v4", "v4.5" }, () =>
+            {
+                string name = "EvraroTest" + Guid.NewGuid().ToString("N");
+                var info = new InstallInfo(name)
+                {
+                    ProductName = "Product", IconPath = "/app/icon.ico", UninstallPath = "/app/uninstall",
+                    CompanyName = "Company", HomeUrl = "http://localhost/", Version = "1.2"
+                };
+                Assert.Equal(4.5f, info.NetVer);
+                try
+                {
+                    Deploy.RegionProduct(info);
+                    var read = new InstallInfo(name);
+                    Deploy.GetInstallInfo(read);
+                    Assert.Equal(new[] { "Product", "/app/icon.ico", "/app/uninstall", "Company", "http://localhost/", "1.2" },
+                        new[] { read.ProductName, read.IconPath, read.UninstallPath, read.CompanyName, read.HomeUrl, read.Version });
+
+                    Assert.True(Deploy.SetRegionVer(name, "2.0"));
+                    Assert.False(Deploy.SetRegionVer(name + "x", "2.0"));
+                    Deploy.GetInstallInfo(read);
+                    Assert.Equal("2.0", read.Version);
+                    Assert.Equal("Product", read.ProductName);
+                }
+                finally
+                {
+                    Deploy.UnRegionProduct(name);
+                }
+                var after = new InstallInfo(name) { ProductName = "kept" };
+                Deploy.GetInstallInfo(after);
+                Assert.Equal("kept", after.ProductName);
+                Assert.Null(after.Version);
+            });
+        }
+
+        [Fact]
+        public void NetVersionIsZeroAndLoggedWhenNoneIsListed()
+        {
+            WithNdp(new[] { "v1.1.4322" }, () =>
+            {
+                string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SysLog.log");
+                int before = File.Exists(log) ? File.ReadAllLines(log).Count(l => l.Contains(".net")) : 0;
+                Assert.Equal(0f, new InstallInfo("none").NetVer);
+                Assert.Equal(before + 1, File.ReadAllLines(log).Count(l => l.Contains(".net")));
+            });
+        }
+
+        [Fact]
+        public void CreateLinkSavesOneShortcutPerName()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            try
+            {
+                Deploy.CreateLink(dir + @"/app\run.exe", "-x 1", dir + "/app.ico", 2,
+                    new[] { dir + @"/links\one", dir + @"/links\two" });
+                foreach (string name in new[] { "one", "two" })
+                {
+                    Assert.Equal(new[] { "Target=" + dir + @"/app\run.exe", "Arguments=-x 1", "WorkingDirectory=" + dir + "/app", "IconLocation=" + dir + "/app.ico,2" },
+                        File.ReadAllLines(dir + "/links/" + name + ".lnk"));
+                }
+                Assert.Throws<ArgumentOutOfRangeException>(() => Deploy.CreateLink(dir + "/run.exe", null, null, 0, new[] { dir + @"/links\three" }));
+            }
+            finally
+            {
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void RegServerRunsTheInstallerAndUnRegServerItsUninstall()
+        {
+            string dll = typeof(MarkerInstaller).Assembly.Location;
+            string dir = Path.GetDirectoryName(dll);
+            File.Delete(Path.Combine(dir, "installed.marker"));
+            File.Delete(Path.Combine(dir, "uninstalled.marker"));
+            Deploy.RegServer(dll);
+            Assert.True(File.Exists(Path.Combine(dir, "installed.marker")));
+            Assert.False(File.Exists(Path.Combine(dir, "uninstalled.marker")));
+            Deploy.UnRegServer(dll);
+            Assert.True(File.Exists(Path.Combine(dir, "uninstalled.marker")));
+        }
+    }
+}
