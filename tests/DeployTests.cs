@@ -11,11 +11,26 @@ namespace Tests
     {
         const string Ndp = @"SOFTWARE\Microsoft\NET Framework Setup\NDP";
 
+        // The first key of path that the hive lacks, which the test then makes and removes.
+        static string FirstMissing(RegistryKey hive, string path)
+        {
+            string[] parts = path.Split('\\');
+            for (int i = 1; i <= parts.Length; i++)
+            {
+                string sub = string.Join("\\", parts, 0, i);
+                using (RegistryKey key = hive.OpenSubKey(sub))
+                    if (key == null) return sub;
+            }
+            return null;
+        }
+
         // The keys that Windows always has, made here as the host's state.
         static void WithNdp(string[] versions, Action body)
         {
-            Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion").Close();
-            bool made = Registry.LocalMachine.OpenSubKey(Ndp) == null;
+            const string current = @"SOFTWARE\Microsoft\Windows\CurrentVersion";
+            string userMade = FirstMissing(Registry.CurrentUser, current);
+            string machineMade = FirstMissing(Registry.LocalMachine, Ndp);
+            Registry.CurrentUser.CreateSubKey(current).Close();
             RegistryKey ndp = Registry.LocalMachine.CreateSubKey(Ndp);
             foreach (string v in versions)
                 ndp.CreateSubKey(v).Close();
@@ -28,8 +43,8 @@ namespace Tests
                 foreach (string v in versions)
                     ndp.DeleteSubKeyTree(v, false);
                 ndp.Close();
-                if (made)
-                    Registry.LocalMachine.DeleteSubKeyTree(Ndp, false);
+                if (machineMade != null) Registry.LocalMachine.DeleteSubKeyTree(machineMade, false);
+                if (userMade != null) Registry.CurrentUser.DeleteSubKeyTree(userMade, false);
             }
         }
 
