@@ -22,7 +22,7 @@ static class Program
     static void Main(string[] args)
     {
         int port = args.Length > 0 ? int.Parse(args[0]) : 9000;
-        string folder = args.Length > 1 ? args[1] : AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
+        string folder = Path.GetFullPath(args.Length > 1 ? args[1] : AppDomain.CurrentDomain.BaseDirectory).TrimEnd('/', '\\');
 
         var done = new CountdownEvent(2);
         var server = new TcpServer();
