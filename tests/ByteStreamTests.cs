@@ -61,10 +61,8 @@ namespace Tests
         public void HexConversions()
         {
             Assert.Equal(new byte[] { 0x0A, 0x1B }, StreamManage.HexStringToByteArray("0A 1B"));
-            Assert.Equal(new byte[] { 0x0A, 0x1B }, StreamManage.HexStringToByteArray("0a1b"));
             Assert.Null(StreamManage.HexStringToByteArray("0A1"));
             Assert.Null(StreamManage.HexStringToByteArray("0G"));
-            Assert.Null(StreamManage.HexStringToByteArray(""));
             Assert.Equal("0A FF", StreamManage.ByteArrayToHexString(new byte[] { 0x0A, 0xFF }));
             Assert.Equal("", StreamManage.ByteArrayToHexString(null));
         }

@@ -85,15 +85,23 @@ namespace Tests
             });
         }
 
+        // Read while other tests go on writing the log.
+        static int NetLogLines()
+        {
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SysLog.log");
+            if (!File.Exists(log)) return 0;
+            using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd().Split('\n').Count(l => l.Contains(".net"));
+        }
+
         [Fact]
         public void NetVersionIsZeroAndLoggedWhenNoneIsListed()
         {
             WithNdp(new[] { "v1.1.4322" }, () =>
             {
-                string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SysLog.log");
-                int before = File.Exists(log) ? File.ReadAllLines(log).Count(l => l.Contains(".net")) : 0;
+                int before = NetLogLines();
                 Assert.Equal(0f, new InstallInfo("none").NetVer);
-                Assert.Equal(before + 1, File.ReadAllLines(log).Count(l => l.Contains(".net")));
+                Assert.Equal(before + 1, NetLogLines());
             });
         }
 

@@ -158,7 +158,7 @@ namespace Tests
 
                 second = new SocketServer();
                 Assert.True(second.Listen("127.0.0.1", port));
-                Assert.True(Helpers.WaitUntil(() => seen.Count == 3));
+                Assert.True(Helpers.WaitUntil(() => seen.Count == 3), string.Join(",", seen) + " " + client.State);
                 Assert.Equal(new[] { SocketState.Connect, SocketState.Abnormal, SocketState.Connect }, seen.ToArray());
             }
             finally

@@ -18,7 +18,15 @@ namespace Evraro.Tools
         {
             lock (logLock)
             {
-                File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SysLog.log"), String.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2}{3}", DateTime.Now, title, info, Environment.NewLine));
+                try
+                {
+                    File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SysLog.log"), String.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2}{3}", DateTime.Now, title, info, Environment.NewLine));
+                }
+                catch (IOException)
+                {
+                    // A log line that cannot be written, e.g. while another program reads the
+                    // file, is dropped rather than failing the caller.
+                }
             }
         }
     }
