@@ -49,8 +49,9 @@ namespace Tests
         [Fact]
         public void FileListsKeyFilesRelativeToTheRoot()
         {
+            string fileList = FileDeal.GetFileList(new DirectoryInfo(root), root);
             var list = new XmlDocument();
-            list.LoadXml("<r>" + FileDeal.GetFileList(new DirectoryInfo(root), root) + "</r>");
+            list.LoadXml("<r>" + fileList + "</r>");
             var files = list.DocumentElement.ChildNodes.Cast<XmlElement>().ToDictionary(e => e.GetAttribute("Key"));
             Assert.Equal(new[] { "a.txt", "sub/b.txt" }, files.Keys.OrderBy(k => k));
             Assert.Equal("5", files["sub/b.txt"].GetAttribute("Size"));
@@ -58,7 +59,7 @@ namespace Tests
             Assert.Equal("0.0.0.0", files["a.txt"].GetAttribute("Version"));
             Assert.Contains("\"Key\":\"b.txt\"", FileDeal.GetFileListJson(new DirectoryInfo(root), root));
 
-            FileDeal.UpdateXml(root + "/fileList.xml", FileDeal.GetFileList(new DirectoryInfo(root), root));
+            FileDeal.UpdateXml(root + "/fileList.xml", fileList);
             Assert.Equal(new[] { "a.txt", "sub/b.txt" }, FileDeal.GetFilesFromXml(root).OrderBy(k => k));
             Assert.Empty(FileDeal.GetFilesFromXml(root + "/missing"));
             Assert.Equal(new[] { "a.txt", "fileList.xml", "sub/b.txt" }, FileDeal.GetFilesFromDir(new DirectoryInfo(root), root).OrderBy(k => k));
