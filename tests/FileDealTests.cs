@@ -57,7 +57,7 @@ namespace Tests
             Assert.Equal("5", files["sub/b.txt"].GetAttribute("Size"));
             Assert.Equal(Encryption.GetFileMD5(Path.Combine(root, "sub", "b.txt")), files["sub/b.txt"].GetAttribute("MD5"));
             Assert.Equal("0.0.0.0", files["a.txt"].GetAttribute("Version"));
-            Assert.Contains("\"Key\":\"b.txt\"", FileDeal.GetFileListJson(new DirectoryInfo(root), root));
+            Assert.Contains("\"Key\":\"sub/b.txt\"", FileDeal.GetFileListJson(new DirectoryInfo(root), root));
 
             FileDeal.UpdateXml(root + "/fileList.xml", fileList);
             Assert.Equal(new[] { "a.txt", "sub/b.txt" }, FileDeal.GetFilesFromXml(root).OrderBy(k => k));
@@ -92,7 +92,6 @@ namespace Tests
         [Fact]
         public void IsLackFileReportsEachChangedFileOnce()
         {
-            Directory.Delete(Path.Combine(root, "sub"), true);
             File.WriteAllText(Path.Combine(root, "c.txt"), "gamma");
             FileDeal.UpdateXml(root + "/fileList.xml", FileDeal.GetFileList(new DirectoryInfo(root), root));
             var diff = new List<string>();
@@ -100,8 +99,9 @@ namespace Tests
             Assert.Empty(diff);
 
             File.WriteAllText(Path.Combine(root, "c.txt"), "GAMMA");
+            File.WriteAllText(Path.Combine(root, "sub", "b.txt"), "BETA!");
             Assert.True(FileDeal.IsLackFile(ref diff, root));
-            Assert.Equal(new[] { "c.txt" }, diff);
+            Assert.Equal(new[] { "c.txt", "sub/b.txt" }, diff.OrderBy(k => k));
 
             Assert.Equal(new[] { "b", "c" }, FileDeal.GetDiffFiles(new List<string> { "a", "b", "c" }, new List<string> { "a", "d" }));
             Assert.Equal(new[] { "d" }, FileDeal.GetDiffFiles(new List<string> { "a" }, new List<string> { "a", "d" }));
@@ -113,7 +113,7 @@ namespace Tests
             var item = new ProVerItem();
             FileDeal.FindFiles(new DirectoryInfo(root), root, ref item);
             Assert.Equal("alpha", Unzip(item.FileInfos["a.txt"]));
-            Assert.Empty(item.FileInfos["sub/b.txt"]);
+            Assert.Equal("beta!", Unzip(item.FileInfos["sub/b.txt"]));
 
             var list = new ProVerItem();
             FileDeal.FindFileList(new DirectoryInfo(Path.Combine(root, "sub")), root, ref list);

@@ -19,6 +19,7 @@ using System.Diagnostics;
 using System.Globalization;
 using Evraro.ProjectManage;
 using System.Xml;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Text;
 
@@ -133,10 +134,9 @@ namespace Evraro.Updater
             {
                 fileVersion = FileVersionInfo.GetVersionInfo(item.FullName);
 
-                // The key strips the folder the file sits in rather than rootPath, so at every
-                // depth it is the bare file name.
+                // The key is relative to rootPath, as in GetFileList, and escaped as a JSON string.
                 fileListStr += "{" +
-                    "\"Key\":\"" + item.FullName.Replace(dirInfo.FullName + Path.DirectorySeparatorChar, "") + "\"," +
+                    "\"Key\":" + JsonConvert.ToString(item.FullName.Replace(rootPath + Path.DirectorySeparatorChar, "")) + "," +
                     "\"Version\":\"" + fileVersion.FileMajorPart.ToString() + "." + fileVersion.FileMinorPart.ToString() + "." + fileVersion.FileBuildPart.ToString() + "." + fileVersion.FilePrivatePart.ToString() + "\"," +
                     "\"Date\":\"" + item.LastWriteTime.ToString("yyyy/MM/dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo) + "\"," +
                     "\"Size\":\"" + item.Length + "\"," +
@@ -444,10 +444,9 @@ namespace Evraro.Updater
 
             foreach (FileInfo fi in rootDir.GetFiles())
             {
-                // The lookup uses the bare name while the store uses the path relative to path, so
-                // the two agree for files directly under path; a file in a subfolder is stored
-                // only when some key equals its bare name.
-                if (item.FileInfos.ContainsKey(fi.Name))
+                // The lookup and the store both use the path relative to path.
+                string key = fi.FullName.Replace(path + Path.DirectorySeparatorChar, "");
+                if (item.FileInfos.ContainsKey(key))
                 {
                     byte[] data = GetBinary(fi.FullName);
                     // GetBinary returns an empty array for a missing, unreadable or empty file,
@@ -456,7 +455,7 @@ namespace Evraro.Updater
                     {
                         continue;
                     }
-                    item.FileInfos[fi.FullName.Replace(path + Path.DirectorySeparatorChar, "")] = Encryption.ZipCompress(data);
+                    item.FileInfos[key] = Encryption.ZipCompress(data);
                 }
             }
 
