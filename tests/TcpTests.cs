@@ -22,6 +22,7 @@ namespace Tests
         public int Number { get; set; }
         public float Price { get; set; }
         public float Weight { get; set; }
+        public float Tiny { get; set; }
         public string Name { get; set; }
         public List<int> Items { get; set; } = new List<int>();
         public Dictionary<string, int> Stock { get; set; } = new Dictionary<string, int>();
@@ -40,7 +41,7 @@ namespace Tests
     {
         static Order NewOrder()
         {
-            var order = new Order { Number = 42, Price = 3.25f, Weight = 5f, Name = "tea", Inner = new Inner { Label = "box", Count = 3 } };
+            var order = new Order { Number = 42, Price = 1.05f, Weight = -0.5f, Tiny = 1E-07f, Name = "tea", Inner = new Inner { Label = "box", Count = 3 } };
             order.Items.AddRange(new[] { 1, 2, 3 });
             order.Stock["a"] = 1;
             order.Stock["b"] = 2;
@@ -52,6 +53,7 @@ namespace Tests
             Assert.Equal(expected.Number, actual.Number);
             Assert.Equal(expected.Price, actual.Price);
             Assert.Equal(expected.Weight, actual.Weight);
+            Assert.Equal(expected.Tiny, actual.Tiny);
             Assert.Equal(expected.Name, actual.Name);
             Assert.Equal(expected.Items, actual.Items);
             Assert.Equal(expected.Stock, actual.Stock);
@@ -181,6 +183,7 @@ namespace Tests
             new Random(1).NextBytes(content);
             File.WriteAllBytes(Path.Combine(source, "big.bin"), content);
             File.WriteAllBytes(Path.Combine(source, "small.txt"), new byte[] { 65 });
+            File.WriteAllBytes(Path.Combine(source, "here.bin"), content);
 
             var server = new TcpServer();
             var client = new TcpClient();
@@ -202,11 +205,16 @@ namespace Tests
                 Assert.Equal(content, File.ReadAllBytes(folder + "big.bin"));
                 Assert.True(Helpers.WaitUntil(() => System.Threading.Interlocked.Read(ref receivedLength) == content.Length));
 
+                client.SendFile(Path.Combine(source, "here.bin"), "");
+                Assert.True(Helpers.WaitUntil(() => files.Count == 2));
+                Assert.Equal("here.bin", files.Last());
+                Assert.Equal(content, File.ReadAllBytes("here.bin"));
+
                 client.SendFile(Path.Combine(source, "small.txt"), "../" + folder);
                 client.SendFile(Path.Combine(source, "small.txt"), "..", folder);
                 client.SendFile(Path.Combine(source, "small.txt"), "../small.txt", folder);
                 client.SendFile(Path.Combine(source, "small.txt"), folder + "sub/");
-                Assert.True(Helpers.WaitUntil(() => files.Count == 2));
+                Assert.True(Helpers.WaitUntil(() => files.Count == 3));
                 Assert.Equal(folder + "sub/small.txt", files.Last());
                 Assert.False(File.Exists("small.txt"));
                 Assert.False(File.Exists("../" + folder + "small.txt"));
@@ -218,6 +226,7 @@ namespace Tests
                 server.Dispose();
                 Directory.Delete(source, true);
                 if (Directory.Exists(folder)) Directory.Delete(folder, true);
+                File.Delete("here.bin");
             }
         }
 

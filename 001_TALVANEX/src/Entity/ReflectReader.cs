@@ -806,10 +806,9 @@ namespace TALVANEX.Entity
                 {
                     retValue = this.ReadUInt64(ref error);
                 }
-                else if (objStr == "Single")//单精度浮点数,按写入的(整数部分,小数部分)读取
+                else if (objStr == "Single")//单精度浮点数
                 {
-                    int whole = this.ReadInt32(ref error);
-                    retValue = float.Parse(whole + "." + this.ReadInt32(ref error), System.Globalization.CultureInfo.InvariantCulture);
+                    retValue = (float)this.ReadDouble(ref error);
                 }
                 else if (objStr == "Double")//双精度浮点数
                 {

@@ -1087,18 +1087,9 @@ namespace TALVANEX.Entity
                 }
                 else if (type == typeof(float))
                 {
-                    ///转成(int,int)类型写入,避免浮点类型丢失精度
-                    float tmp = (float)obj;
-                    // The float is split on '.' of its default string form, so the integer part
-                    // and the digits after the point are written as two Int32 values. For example,
-                    // 3.25f gives "3" and "25", written as 3 then 25. Reading it back means
-                    // rejoining the two numbers as text, not adding them.
-                    string[] numArray = tmp.ToString().Split('.');
-                    WriteInt32(int.Parse(numArray[0]));
-                    // A float whose string form has no '.' (such as 5f, which prints as "5") gives
-                    // a one-element array and is written with 0 after the point. The integer and
-                    // fraction parts are parsed under the current culture.
-                    WriteInt32(numArray.Length > 1 ? int.Parse(numArray[1]) : 0);
+                    // Written as the Double the float widens to, which is exact, so no precision is
+                    // lost; the reader narrows it back to float.
+                    WriteDouble((float)obj);
                 }
                 else if (type == typeof(double))
                 {

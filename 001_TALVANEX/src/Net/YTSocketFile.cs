@@ -197,7 +197,7 @@ namespace TALVANEX.Net
             this.Name = name;
             this.Path = path;
 
-            string savepath = path;
+            string savepath = String.IsNullOrEmpty(path) ? "." + System.IO.Path.DirectorySeparatorChar : path;
 
             if (!Directory.Exists(savepath)) Directory.CreateDirectory(savepath);
 
