@@ -183,7 +183,6 @@ namespace Tests
             new Random(1).NextBytes(content);
             File.WriteAllBytes(Path.Combine(source, "big.bin"), content);
             File.WriteAllBytes(Path.Combine(source, "small.txt"), new byte[] { 65 });
-            File.WriteAllBytes(Path.Combine(source, "here.bin"), content);
 
             var server = new TcpServer();
             var client = new TcpClient();
@@ -205,10 +204,10 @@ namespace Tests
                 Assert.Equal(content, File.ReadAllBytes(folder + "big.bin"));
                 Assert.True(Helpers.WaitUntil(() => System.Threading.Interlocked.Read(ref receivedLength) == content.Length));
 
-                client.SendFile(Path.Combine(source, "here.bin"), "");
+                client.SendFile(Path.Combine(source, "big.bin"), "");
                 Assert.True(Helpers.WaitUntil(() => files.Count == 2));
-                Assert.Equal("here.bin", files.Last());
-                Assert.Equal(content, File.ReadAllBytes("here.bin"));
+                Assert.Equal("big.bin", files.Last());
+                Assert.Equal(content, File.ReadAllBytes("big.bin"));
 
                 client.SendFile(Path.Combine(source, "small.txt"), "../" + folder);
                 client.SendFile(Path.Combine(source, "small.txt"), "..", folder);
@@ -226,7 +225,7 @@ namespace Tests
                 server.Dispose();
                 Directory.Delete(source, true);
                 if (Directory.Exists(folder)) Directory.Delete(folder, true);
-                File.Delete("here.bin");
+                File.Delete("big.bin");
             }
         }
 
