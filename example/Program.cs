@@ -34,7 +34,7 @@ static class Program
             Console.WriteLine("server received message {0}: Text={1} Count={2}", id, msg.Text, msg.Count);
             done.Signal();
         };
-        server.ReceivedFile += (client, name, path) =>
+        server.ReceivedFile += (client, path, name) =>
         {
             Console.WriteLine("server received file {0} ({1} bytes)", name, new FileInfo(path + name).Length);
             done.Signal();

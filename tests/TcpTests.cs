@@ -14,6 +14,22 @@ namespace Tests
     {
         public string Label { get; set; }
         public long Count { get; set; }
+        public static Inner Shared { get; set; }
+    }
+
+    public class Flagged
+    {
+        public SocketState State { get; set; } = SocketState.Abnormal;
+    }
+
+    public class Owner
+    {
+        public Part Part { get; set; } = new Part();
+    }
+
+    public class Part
+    {
+        public Owner Owner { get; set; }
     }
 
     public class Order : IMsg
@@ -25,6 +41,7 @@ namespace Tests
         public float Tiny { get; set; }
         public string Name { get; set; }
         public List<int> Items { get; set; } = new List<int>();
+        public List<string> Tags { get; set; } = new List<string>();
         public Dictionary<string, int> Stock { get; set; } = new Dictionary<string, int>();
         public Inner Inner { get; set; } = new Inner();
     }
@@ -70,6 +87,32 @@ namespace Tests
             var read = new Order();
             Assert.True(new ReflectReader(writer.ToArray()).ReadObj(read, out err), err);
             AssertSame(NewOrder(), read);
+
+            // A null nested class and a null string in a list come back as their defaults.
+            var sparse = NewOrder();
+            sparse.Inner = null;
+            sparse.Tags.AddRange(new[] { "x", null });
+            writer = new ReflectWritter();
+            Assert.True(writer.WriteObj(sparse, out err), err);
+            read = new Order();
+            Assert.True(new ReflectReader(writer.ToArray()).ReadObj(read, out err), err);
+            Assert.Equal("", read.Inner.Label);
+            Assert.Equal(new[] { "x", "" }, read.Tags);
+        }
+
+        [Fact]
+        public void ReflectionWritesEnumsAndRefusesBackReferences()
+        {
+            string err;
+            var writer = new ReflectWritter();
+            Assert.True(writer.WriteObj(new Flagged(), out err), err);
+            Assert.Equal(new byte[] { 0, 0, 0, 3 }, writer.ToArray());
+
+            var owner = new Owner();
+            owner.Part.Owner = owner;
+            Assert.False(new ReflectWritter().WriteObj(owner, out err));
+            Assert.False(new ReflectReader(new byte[0]).ReadObj(new Owner(), out err));
+            Assert.DoesNotContain("Exception", err); // refused by its type, not stopped by a stack overflow
         }
 
         [Fact]
@@ -189,7 +232,7 @@ namespace Tests
             var files = new ConcurrentQueue<string>();
             var progress = new ConcurrentQueue<int>();
             long receivedLength = 0;
-            server.ReceivedFile += (c, name, path) => files.Enqueue(path + name);
+            server.ReceivedFile += (c, path, name) => files.Enqueue(path + name);
             client.OnProgress += p => progress.Enqueue(p);
             try
             {
@@ -204,6 +247,7 @@ namespace Tests
                 Assert.Equal(content, File.ReadAllBytes(folder + "big.bin"));
                 Assert.True(Helpers.WaitUntil(() => System.Threading.Interlocked.Read(ref receivedLength) == content.Length));
 
+                File.WriteAllBytes("big.bin", new byte[content.Length + 100]); // a longer file is replaced whole
                 client.SendFile(Path.Combine(source, "big.bin"), "");
                 Assert.True(Helpers.WaitUntil(() => files.Count == 2));
                 Assert.Equal("big.bin", files.Last());
@@ -235,10 +279,13 @@ namespace Tests
             int port = Helpers.FreePort();
             var server = new SocketServer();
             var frames = new ConcurrentQueue<string>();
+            var percents = new ConcurrentQueue<int>();
             server.ConnectChanged += c =>
             {
                 if (c.State != SocketState.Connect) return;
-                new ReceiveManage(c).MsgReceive += (sc, id, data) => frames.Enqueue(id + ":" + StreamManage.ByteArrayToHexString(data));
+                var manage = new ReceiveManage(c);
+                manage.MsgReceive += (sc, id, data) => frames.Enqueue(id + ":" + StreamManage.ByteArrayToHexString(data));
+                manage.OnReceive += p => percents.Enqueue(p);
             };
             var client = new SocketClient();
             try
@@ -249,11 +296,12 @@ namespace Tests
                 byte[] two = StreamManage.Serialize(new Ping { Text = "BC" });
                 client.Send(one.Concat(two).ToArray());
                 Assert.True(Helpers.WaitUntil(() => frames.Count == 2));
-                client.Send(one.Take(6).ToArray());
+                client.Send(two.Take(9).ToArray());
                 System.Threading.Thread.Sleep(200);
-                client.Send(one.Skip(6).ToArray());
+                client.Send(two.Skip(9).ToArray());
                 Assert.True(Helpers.WaitUntil(() => frames.Count == 3));
-                Assert.Equal(new[] { "9:00 01 41", "9:00 02 42 43", "9:00 01 41" }, frames.ToArray());
+                Assert.Equal(new[] { "9:00 01 41", "9:00 02 42 43", "9:00 02 42 43" }, frames.ToArray());
+                Assert.Equal(new[] { 100, 100, 62, 100 }, percents.ToArray()); // 5 of the 8 bytes after the length, then all
             }
             finally
             {

@@ -438,6 +438,11 @@ namespace TALVANEX.Entity
                             return false;
                         valueItem = rcls;
                     }
+                    else
+                    {
+                        errMsg += vType.Name;
+                        return false;
+                    }
                     #endregion
                     dictObj.Add(keyItem, valueItem);
                 }
@@ -470,6 +475,7 @@ namespace TALVANEX.Entity
             try
             {
                 IDictionary retObj = pi.GetValue(obj, null) as IDictionary;
+                retObj.Clear();
                 object dataItem = null;
                 object keyItem = null;
                 object valueItem = null;
@@ -580,6 +586,11 @@ namespace TALVANEX.Entity
         }
         #endregion
 
+        /// <summary>
+        /// Types of the class properties that SetEnumClassType is inside of, outermost first.
+        /// </summary>
+        private List<Type> classPath = new List<Type>();
+
         #region ★ SetEnumClassType:设置Enum类属性 ★ 未验证
         /// <summary>
         /// 设置Enum类属性
@@ -600,7 +611,7 @@ namespace TALVANEX.Entity
             {
                 object cls = Activator.CreateInstance(type);
                 Type retType = cls.GetType();
-                foreach (PropertyInfo pi in retType.GetProperties())
+                foreach (PropertyInfo pi in retType.GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
 
                     if (pi.PropertyType.IsValueType || pi.PropertyType == typeof(byte))
@@ -643,7 +654,17 @@ namespace TALVANEX.Entity
                         object rcls = null;
                         if (pi.GetSetMethod() != null)
                         {
-                            if (!SetEnumClassType(pi.PropertyType, out rcls, out errMsg))
+                            // A class type already being read further up, through a back reference
+                            // or a property of its own type, would recurse without end: it is refused.
+                            if (classPath.Contains(pi.PropertyType))
+                            {
+                                errMsg += pi.PropertyType.Name;
+                                return false;
+                            }
+                            classPath.Add(pi.PropertyType);
+                            bool read = SetEnumClassType(pi.PropertyType, out rcls, out errMsg);
+                            classPath.Remove(pi.PropertyType);
+                            if (!read)
                                 return false;
                             pi.SetValue(cls, rcls, null);
                         }
@@ -686,7 +707,7 @@ namespace TALVANEX.Entity
                 Type objType = pi.PropertyType;
                 IDictionary idict = pi.GetValue(obj, null) as IDictionary;
                 object child = Activator.CreateInstance(objType);
-                foreach (PropertyInfo temPi in objType.GetProperties())
+                foreach (PropertyInfo temPi in objType.GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
                     if (temPi.PropertyType.IsValueType || temPi.PropertyType == typeof(byte))
                     {//为值类型

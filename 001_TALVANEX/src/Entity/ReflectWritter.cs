@@ -41,9 +41,9 @@ namespace TALVANEX.Entity
                 {
                     #region 数值类型处理
                     // Value types pass this check, and so does every enum, since enums are value
-                    // types. Enums are sent to ConvertDataToByte and fail there, because their
-                    // type matches none of its cases. The IsEnum branch further down is never
-                    // reached. Structs such as Guid fail in the same way.
+                    // types. ConvertDataToByte writes an enum as its underlying number, so the
+                    // IsEnum branch further down is never reached. Structs such as Guid match none
+                    // of its cases and fail.
                     if (pis.PropertyType.IsValueType || pis.PropertyType == typeof(byte))
                     {
                         // Only properties with a public setter are written, so that the same set
@@ -114,9 +114,9 @@ namespace TALVANEX.Entity
                     else if (pis.PropertyType.IsClass && !pis.PropertyType.IsGenericType && !pis.PropertyType.IsArray && !pis.PropertyType.IsEnum)
                     {
                         // A nested class is written inline with no marker of its own. A null value
-                        // throws inside GetClassType and is reported as a failure, so class-typed
-                        // properties must not be null.
-                        if (!GetClassType(pis.GetValue(obj, null), out errMsg))
+                        // is written as a new instance of the property's type, which is what the
+                        // reader makes of it.
+                        if (!GetClassType(pis.GetValue(obj, null) ?? Activator.CreateInstance(pis.PropertyType), out errMsg))
                             return false;
                     }
                     #endregion
@@ -187,18 +187,17 @@ namespace TALVANEX.Entity
                 foreach (object item in pro as IEnumerable)
                 {
                     #region 列表成员类型数值处理
-                    if (item.GetType().IsValueType || item.GetType() == typeof(byte))
+                    if (item != null && (item.GetType().IsValueType || item.GetType() == typeof(byte)))
                     {
                         if (!ConvertDataToByte("Item", item, out errMsg))
                             return false;
                     }
                     #endregion
                     #region 列表成员类型字符串类型处理
-                    else if (item.GetType() == typeof(string))
+                    else if (item == null || item.GetType() == typeof(string))
                     {
-                        // This test is always true here, because item.GetType() has already been
-                        // called and would have thrown on null. So the empty-string branch below
-                        // never runs. A null element throws and is reported as a failure.
+                        // An element of an ArrayList has no declared type, so a null element is
+                        // written as an empty string by the branch below.
                         if (item != null)
                         {
                             //反射对象
@@ -272,7 +271,8 @@ namespace TALVANEX.Entity
                 object pro = pi.GetValue(obj, null);    //数据特性
                 // The enum value is asked for a "Length" property, which an enum does not have.
                 // GetProperty therefore returns null, the call throws, and the catch reports it as
-                // a failure. In practice every enum property makes the whole write fail.
+                // a failure. WriteObj and GetClassType write enum properties as value types, so
+                // this method is not reached.
                 object pls = Convert.ToInt16(pro.GetType().GetProperty("Length").GetValue(pro, null));
                 //C#枚举类型/IEnumerable也是枚举类型
 
@@ -373,14 +373,14 @@ namespace TALVANEX.Entity
                 foreach (var item in pro as IEnumerable)
                 {
                     #region 列表成员类型数值处理
-                    if (item.GetType().IsValueType || item.GetType() == typeof(byte))
+                    if (item != null && (item.GetType().IsValueType || item.GetType() == typeof(byte)))
                     {
                         if (!ConvertDataToByte("Item", item, out errMsg))
                             return false;
                     }
                     #endregion
                     #region 列表成员类型字符串类型处理
-                    else if (item.GetType() == typeof(string))
+                    else if (item == null ? pro is IEnumerable<string> : item.GetType() == typeof(string))
                     {
                         if (item != null)
                         {
@@ -460,14 +460,14 @@ namespace TALVANEX.Entity
                 foreach (object item in list as IEnumerable)
                 {
                     #region 列表成员类型数值处理
-                    if (item.GetType().IsValueType || item.GetType() == typeof(byte))
+                    if (item != null && (item.GetType().IsValueType || item.GetType() == typeof(byte)))
                     {
                         if (!ConvertDataToByte("Item", item, out errMsg))
                             return false;
                     }
                     #endregion
                     #region 列表成员类型字符串类型处理
-                    else if (item.GetType() == typeof(string))
+                    else if (item == null ? list is IEnumerable<string> : item.GetType() == typeof(string))
                     {
                         if (item != null)
                         {
@@ -540,7 +540,8 @@ namespace TALVANEX.Entity
             {
                 object pro = pi.GetValue(obj, null);    //数据特性
                 // A null list property throws here and is reported as a failure. An empty list
-                // writes only a count of 0.
+                // writes only a count of 0. A null element of a string list is written as an
+                // empty string; a null element of any other type fails.
                 object a = Convert.ToInt16(pro.GetType().GetProperty("Count").GetValue(pro, null));
 
                 #region 列表转字节流
@@ -549,14 +550,14 @@ namespace TALVANEX.Entity
                 foreach (object item in pro as IEnumerable)
                 {
                     #region 列表成员类型数值处理
-                    if (item.GetType().IsValueType || item.GetType() == typeof(byte))
+                    if (item != null && (item.GetType().IsValueType || item.GetType() == typeof(byte)))
                     {
                         if (!ConvertDataToByte("Item", item, out errMsg))
                             return false;
                     }
                     #endregion
                     #region 列表成员类型字符串类型处理
-                    else if (item.GetType() == typeof(string))
+                    else if (item == null ? pro is IEnumerable<string> : item.GetType() == typeof(string))
                     {
                         if (item != null)
                         {
@@ -908,6 +909,10 @@ namespace TALVANEX.Entity
             return true;
         }
         /// <summary>
+        /// Types of the class properties that GetClassType is inside of, outermost first.
+        /// </summary>
+        private List<Type> classPath = new List<Type>();
+        /// <summary>
         /// 获取类类型数据
         /// </summary>
         /// <param name="obj"></param>
@@ -921,10 +926,8 @@ namespace TALVANEX.Entity
                 string name = string.Empty;
                 #region 分析每个类的属性类型
                 Type t = obj.GetType();
-                // GetProperties() with no flags also returns public static properties. So statics
-                // that have a setter are written too, which WriteObj's Instance filter does not
-                // do.
-                foreach (PropertyInfo pis in t.GetProperties())
+                // Only public instance properties are written, as in WriteObj.
+                foreach (PropertyInfo pis in t.GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
                     #region 数值类型处理
                     if (pis.PropertyType.IsValueType || pis.PropertyType == typeof(byte))
@@ -980,10 +983,19 @@ namespace TALVANEX.Entity
                     #region 类类型处理
                     else if (pis.PropertyType.IsClass && !pis.PropertyType.IsGenericType && !pis.PropertyType.IsArray && !pis.PropertyType.IsEnum)
                     {
-                        // This recursion has no depth limit. A class whose properties point back
-                        // to an earlier object loops until the stack overflows, which a catch
-                        // block cannot handle.
-                        if (!GetClassType(pis.GetValue(obj, null), out errMsg))
+                        // A class type already being written further up, through a back reference
+                        // or a property of its own type, would recurse without end: it is refused.
+                        // A null value is written as a new instance, as in WriteObj.
+                        if (classPath.Contains(pis.PropertyType))
+                        {
+                            errMsg = pis.PropertyType.Name;
+                            return false;
+                        }
+                        object child = pis.GetValue(obj, null) ?? Activator.CreateInstance(pis.PropertyType);
+                        classPath.Add(pis.PropertyType);
+                        bool written = GetClassType(child, out errMsg);
+                        classPath.Remove(pis.PropertyType);
+                        if (!written)
                             return false;
                     }
                     #endregion
@@ -1043,12 +1055,15 @@ namespace TALVANEX.Entity
             // A null obj throws here, before the try, so it is not turned into an errMsg. It goes
             // up to the caller's catch.
             Type type = obj.GetType();
+            // An enum is written as the number it stands for, in its underlying type.
+            if (type.IsEnum)
+                return ConvertDataToByte(name, Convert.ChangeType(obj, Enum.GetUnderlyingType(type)), out errMsg);
 
             #region 获取传入对象的类型类型
             try
             {
-                // Types are matched exactly, so enums, char, sbyte, nullable types and structs all
-                // fall to the unsupported branch.
+                // Types are matched exactly, so char, sbyte, nullable types and structs all fall
+                // to the unsupported branch.
                 if (type == typeof(DateTime))
                 {
                     WriteDateTime((DateTime)obj);

@@ -268,9 +268,9 @@ namespace TALVANEX.IO
                 // the prefix is 00 03 when IsBig is true.
                 int count = utf8.GetByteCount(v);
                 byte[] bytes = utf8.GetBytes(v);
-                // The reader takes this prefix as UInt16, so the text round-trips only while count
-                // is at most 65535.
-                WriteInt16((Int16)count);
+                // The reader takes this prefix as UInt16, so a text of more than 65535 bytes
+                // throws here instead of writing a wrong length.
+                WriteUInt16(checked((UInt16)count));
                 if (bytes.Length != 0)
                     ByteStream.Write(bytes);
             }

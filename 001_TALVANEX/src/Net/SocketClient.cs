@@ -153,6 +153,7 @@ namespace TALVANEX.Net
                     }
                     catch (Exception ex)
                     {
+                        socket.Close();
                         socket = null;
                         SysLog.WriteLog("OnConnect Error", ex.ToString());
                     }
@@ -297,16 +298,21 @@ namespace TALVANEX.Net
         {
             if (IsDispose)
                 return;
-            if (State != SocketState.Connect)
-                return;
-            switch (handle)
+            // Checked and changed under the lock, so that a send and the receive callback failing
+            // together close the socket and start reconnecting once.
+            lock (objLock)
             {
-                case 0:
-                    State = SocketState.Dispose;
-                    break;
-                case 1:
-                    State = SocketState.Abnormal;
-                    break;
+                if (State != SocketState.Connect)
+                    return;
+                switch (handle)
+                {
+                    case 0:
+                        State = SocketState.Dispose;
+                        break;
+                    case 1:
+                        State = SocketState.Abnormal;
+                        break;
+                }
             }
             Close();
             OnConnectChanged();

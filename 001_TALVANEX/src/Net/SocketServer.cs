@@ -74,6 +74,7 @@ namespace TALVANEX.Net
             }
             catch
             {
+                listenSocket.Close();
                 return false;
             }
             listenSocket.Blocking = true;
@@ -94,9 +95,11 @@ namespace TALVANEX.Net
             }
             catch (Exception)
             {
-                if (IsDispose)
+                // Only a failure while listening is recovered from by listening anew; after Close
+                // or Dispose there is nothing to recover.
+                if (IsDispose || listenSocket == null)
                     return;
-                Dispose();
+                Close();
                 Thread.Sleep(1000);
                 Bind();
             }

@@ -112,8 +112,9 @@ namespace TALVANEX.Net
 
                             Send(file);
                             dataLengthToRead -= length;//剩余字节数
+                            Int32 percent = (Int32)((file.Length - dataLengthToRead) * 100 / file.Length);
                             if (OnProgress != null)
-                                ThreadPool.QueueUserWorkItem(o => OnProgress((Int32)((file.Length - dataLengthToRead) * 100 / file.Length)));
+                                ThreadPool.QueueUserWorkItem(o => OnProgress(percent));
                         }
                     }
                 }
@@ -210,10 +211,10 @@ namespace TALVANEX.Net
                     if (!fileWriterMap.ContainsKey(key))
                     {
                         fileWriterMap.Add(key, new FileWriter(file.Name, file.Path));
-                        fileWriterMap[key].OnReceivedFile += (name, path) =>
+                        fileWriterMap[key].OnReceivedFile += (path, name) =>
                         {
                             if (ReceivedFile != null)
-                                ReceivedFile(name, path);
+                                ReceivedFile(path, name);
                         };
                     }
                     if (ReceivedLength != null)

@@ -37,10 +37,10 @@ namespace TALVANEX.Net
                     if (Received != null)
                         Received(client, id, manage);
                 };
-                client.ReceivedFile += (name, path) =>
+                client.ReceivedFile += (path, name) =>
                 {
                     if (ReceivedFile != null)
-                        ReceivedFile(client, name, path);
+                        ReceivedFile(client, path, name);
                 };
                 client.OnProgress += (percent) =>
                 {
@@ -77,7 +77,10 @@ namespace TALVANEX.Net
         /// <returns></returns>
         public List<TcpClient> GetClients()
         {
-            return new List<TcpClient>(clientMap.Values);
+            lock (objLock)
+            {
+                return new List<TcpClient>(clientMap.Values);
+            }
         }
 
         Object objLock = new Object();
@@ -89,9 +92,12 @@ namespace TALVANEX.Net
         /// <returns></returns>
         public TcpClient GetClient(String ip)
         {
-            if (!clientMap.ContainsKey(ip))
-                return null;
-            return clientMap[ip];
+            lock (objLock)
+            {
+                if (!clientMap.ContainsKey(ip))
+                    return null;
+                return clientMap[ip];
+            }
         }
 
         public void BroadCast(IMsgEntity msg)

@@ -119,8 +119,9 @@ namespace TALVANEX.Net
                     int len = StreamManage.ReadHeadInt32(ref error, ref off);
 
 
+                    // The share of this frame that has arrived, in percent.
                     if (OnReceive != null)
-                        OnReceive(StreamManage.Available / len * 50);
+                        OnReceive(StreamManage.Available >= len ? 100 : (int)(StreamManage.Available * 100L / len));
 
                     if (StreamManage.Available >= len)
                     {
@@ -206,7 +207,7 @@ namespace TALVANEX.Net
                 if (!IsInFolder(savepath, savepath + name))
                     throw new IOException(string.Format("文件路径超出保存目录:{0}", name));
                 if (name.IndexOf("\\") > 0) CreateCatalog(savepath, name);
-                fs = new FileStream(savepath + name, FileMode.OpenOrCreate, FileAccess.Write);
+                fs = new FileStream(savepath + name, FileMode.Create, FileAccess.Write);
             }
             catch (Exception ex)
             {
@@ -255,14 +256,16 @@ namespace TALVANEX.Net
         /// <returns>True表示结束</returns>
         public bool Write(byte[] data, long totalLen)
         {
+            // A file that could not be opened was logged by the constructor; its transfer ends.
+            if (fs == null) return true;
             fs.Write(data, 0, data.Length);
             receiveLength += data.Length;
 
-            if (receiveLength == totalLen)
+            if (receiveLength >= totalLen)
             {
                 fs.Close();
 
-                if (OnReceivedFile != null) OnReceivedFile(Name, Path);
+                if (OnReceivedFile != null) OnReceivedFile(Path, Name);
                 return true;
             }
             else return false;
