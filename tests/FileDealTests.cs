@@ -183,6 +183,8 @@ namespace Tests
             new Random(2).NextBytes(content);
             string plain = Path.Combine(root, "plain.bin"), secret = Path.Combine(root, "secret.bin"), back = Path.Combine(root, "back.bin");
             File.WriteAllBytes(plain, content);
+            File.WriteAllBytes(secret, new byte[400000]); // longer files in the way are replaced whole
+            File.WriteAllBytes(back, new byte[400000]);
             FileDeal.EncryptFile(plain, secret, "pass");
             Assert.Equal(300000 + 32 + 64, new FileInfo(secret).Length);
             FileDeal.DecryptFile(secret, back, "pass");

@@ -248,9 +248,8 @@ namespace Evraro.Updater
 
             DirectoryInfo dir = new DirectoryInfo(path);
             string strFileDir = GetFileListJson(dir, dir.FullName);//遍历指定目录下的所有文件信息
-            // With no files under path the string holds no comma, LastIndexOf returns -1 and
-            // Substring throws; nothing in this method catches that.
-            string strTemp = strFileDir.Substring(0, strFileDir.LastIndexOf(','));
+            // With no files under path the string holds no comma and the array stays empty.
+            string strTemp = strFileDir.Substring(0, Math.Max(0, strFileDir.LastIndexOf(',')));
             strFileDir = "{\"File\":[" + strTemp + "]}";//字符串拼接，构成简单数据的json结构文件
             JObject jObject = JObject.Parse(strFileDir);
             
@@ -746,7 +745,7 @@ namespace Evraro.Updater
             // full block, giving 100064 and a 100096-byte file.
             using (FileStream fsIn = File.OpenRead(inFile))
             {
-                using (FileStream fsOut = File.OpenWrite(outFile))
+                using (FileStream fsOut = File.Create(outFile))
                 {
 
                     long totalSize = fsIn.Length;
@@ -816,7 +815,7 @@ namespace Evraro.Updater
             // fails.
             using (FileStream fsIn = File.OpenRead(inFile))
             {
-                using (FileStream fsOut = File.OpenWrite(outFile))
+                using (FileStream fsOut = File.Create(outFile))
                 {
                     int size = (int)fsIn.Length;
                     byte[] buffer = new byte[BUFFER_SIZE];
