@@ -78,6 +78,9 @@ namespace Tests
                 {
                     border.DrawToBitmap(picture, new Rectangle(Point.Empty, border.Size));
                     Assert.True(picture.GetPixel(border.Width / 2, 9).GetBrightness() < picture.GetPixel(border.Width / 2, 0).GetBrightness());
+                    border.Padding = new Padding(10, 0, 10, 0); // shadow on the left and right only
+                    border.DrawToBitmap(picture, new Rectangle(Point.Empty, border.Size));
+                    Assert.True(picture.GetPixel(9, border.Height / 2).GetBrightness() < picture.GetPixel(0, border.Height / 2).GetBrightness());
                 }
             }
         }
@@ -95,10 +98,11 @@ namespace Tests
                 border.SizeChangedMode = SizeChangedMode.TopDown;
                 border.Hover(5, 5);
                 Assert.Equal(Cursors.SizeNS, border.Cursor);
+                border.Press(5, 5);
+                Assert.Equal("BeginSize OverSize ", border.Hooks);
                 border.Hover(5, 150);
                 Assert.Equal(Cursors.Default, border.Cursor);
-
-                border.Press(5, 150);
+                border.Press(5, 150); // the left edge, which TopDown does not resize
                 Assert.Equal("BeginSize OverSize ", border.Hooks);
             }
         }

@@ -32,6 +32,7 @@ namespace Evraro
             {
                 RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + name, true);
                 key.SetValue("DisplayVersion", ver);
+                key.Close();
             }
             catch
             {
@@ -91,6 +92,7 @@ namespace Evraro
                 info.UninstallPath = key.GetValue("UninstallString", "").ToString();
                 info.CompanyName = key.GetValue("Publisher", "").ToString();
                 info.HomeUrl = key.GetValue("URLInfoAbout", "").ToString();
+                key.Close();
             }
             catch
             {
@@ -160,11 +162,11 @@ namespace Evraro
             p.StartInfo.CreateNoWindow = true;
             p.Start();
 
-            // Waits at most 60 seconds, then reads the output whether or not the process has
-            // exited.
+            // The output is read to its end first, so a child that writes more than the pipe
+            // holds is not blocked; then the wait for the exit takes at most 60 seconds.
+            string str = p.StandardOutput.ReadToEnd();
             p.WaitForExit(60000);
 
-            string str = p.StandardOutput.ReadToEnd();
             p.Close();
             return str;
         }

@@ -50,6 +50,7 @@ namespace Evraro
                         break;
                 }
             }
+            root.Close();
             // Zero means no listed subkey matched, so a log entry is written and NetVer stays 0.
             if (NetVer == 0f)
             {

@@ -159,6 +159,8 @@ namespace Evraro.Windows.Forms
             // Only hovering updates the cursor and resize code; while a button is held, the choice
             // made before the press stays in force.
             if (e.Button != MouseButtons.None) return;
+            // No resize code is kept from an earlier hover; a strip the mode allows sets one below.
+            wmsz = 0;
             if (WindowState == FormWindowState.Maximized) return;
             if (SizeChangedMode == SizeChangedMode.None) return;
             // The cursor resets to the default first and stays that way when the pointer is over
@@ -351,8 +353,9 @@ namespace Evraro.Windows.Forms
             #region Set Padding
             // Each corner fills one quadrant of an ellipse whose radii are the two adjacent
             // Padding values and whose centre is the inner corner, so the shade is darkest at the
-            // content corner, fades outward and meets the side gradients.
-            if (Padding.Left > 0 || Padding.Top > 0)
+            // content corner, fades outward and meets the side gradients. A corner with either
+            // Padding value at 0 has no area and is left out.
+            if (Padding.Left > 0 && Padding.Top > 0)
             {
                 using (var gp = new GraphicsPath())
                 {
@@ -372,7 +375,7 @@ namespace Evraro.Windows.Forms
                     gp.Dispose();
                 }
             }
-            if (Padding.Right > 0 || Padding.Top > 0)
+            if (Padding.Right > 0 && Padding.Top > 0)
             {
                 using (var gp = new GraphicsPath())
                 {
@@ -389,7 +392,7 @@ namespace Evraro.Windows.Forms
                     gp.Dispose();
                 }
             }
-            if (Padding.Left > 0 || Padding.Bottom > 0)
+            if (Padding.Left > 0 && Padding.Bottom > 0)
             {
                 using (var gp = new GraphicsPath())
                 {
@@ -406,7 +409,7 @@ namespace Evraro.Windows.Forms
                     gp.Dispose();
                 }
             }
-            if (Padding.Right > 0 || Padding.Bottom > 0)
+            if (Padding.Right > 0 && Padding.Bottom > 0)
             {
                 using (var gp = new GraphicsPath())
                 {
