@@ -81,6 +81,8 @@ namespace Tests
                     border.Padding = new Padding(10, 0, 10, 0); // shadow on the left and right only
                     border.DrawToBitmap(picture, new Rectangle(Point.Empty, border.Size));
                     Assert.True(picture.GetPixel(9, border.Height / 2).GetBrightness() < picture.GetPixel(0, border.Height / 2).GetBrightness());
+                    border.Padding = new Padding(1);
+                    border.DrawToBitmap(picture, new Rectangle(Point.Empty, border.Size));
                 }
             }
         }

@@ -354,7 +354,8 @@ namespace Evraro.Windows.Forms
             // Each corner fills one quadrant of an ellipse whose radii are the two adjacent
             // Padding values and whose centre is the inner corner, so the shade is darkest at the
             // content corner, fades outward and meets the side gradients. A corner with either
-            // Padding value at 0 has no area and is left out.
+            // Padding value at 0 has no area and is left out; the lower-right one takes one pixel
+            // less from each, so it needs both above 1.
             if (Padding.Left > 0 && Padding.Top > 0)
             {
                 using (var gp = new GraphicsPath())
@@ -409,7 +410,7 @@ namespace Evraro.Windows.Forms
                     gp.Dispose();
                 }
             }
-            if (Padding.Right > 0 && Padding.Bottom > 0)
+            if (Padding.Right > 1 && Padding.Bottom > 1)
             {
                 using (var gp = new GraphicsPath())
                 {
