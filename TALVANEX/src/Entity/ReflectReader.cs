@@ -184,9 +184,8 @@ namespace TALVANEX.Entity
             subList = null;
             errMsg = "SetEnumListType->";
             object retObj = null;
-            object objItem = null;
             Int16 cnt = 0;
-            Type genType = null; ;
+            Type genType = null;
             try
             {
                 Type[] genArgs = type.GetGenericArguments();
@@ -203,16 +202,14 @@ namespace TALVANEX.Entity
                     {//为值类型
                         if (!GetDataFromByte("Item", genType.Name, out retObj, out errMsg))
                             return false;
-                        objItem = retObj;
-                        listObj.Add(objItem);
+                        listObj.Add(retObj);
                         continue;
                     }
                     else if (genType == typeof(string))
                     {//字符串
                         if (!GetDataFromByte("Item", genType.Name, out retObj, out errMsg))
                             return false;
-                        objItem = retObj;
-                        listObj.Add(objItem);
+                        listObj.Add(retObj);
                         continue;
                     }
                     else if (genType.Name == typeof(Dictionary<,>).Name)
@@ -272,7 +269,6 @@ namespace TALVANEX.Entity
 
                 listObj.Clear();
                 object retObj = null;
-                object objItem = null;
                 Int16 cnt = 0;
                 Type genType = null;
                 Type[] genArgs = listObj.GetType().GetGenericArguments();
@@ -287,16 +283,14 @@ namespace TALVANEX.Entity
                     {//为值类型
                         if (!GetDataFromByte("Item", genType.Name, out retObj, out errMsg))
                             return false;
-                        objItem = retObj;
-                        listObj.Add(objItem);
+                        listObj.Add(retObj);
                         continue;
                     }
                     else if (genType == typeof(string))
                     {//字符串
                         if (!GetDataFromByte("Item", genType.Name, out retObj, out errMsg))
                             return false;
-                        objItem = retObj;
-                        listObj.Add(objItem);
+                        listObj.Add(retObj);
                         continue;
                     }
                     else if (genType.Name == typeof(Dictionary<,>).Name)

@@ -266,11 +266,10 @@ namespace TALVANEX.IO
                 UTF8Encoding utf8 = new UTF8Encoding();
                 // The prefix counts UTF-8 bytes, not characters. For example, "中" is 3 bytes, so
                 // the prefix is 00 03 when IsBig is true.
-                int count = utf8.GetByteCount(v);
                 byte[] bytes = utf8.GetBytes(v);
                 // The reader takes this prefix as UInt16, so a text of more than 65535 bytes
                 // throws here instead of writing a wrong length.
-                WriteUInt16(checked((UInt16)count));
+                WriteUInt16(checked((UInt16)bytes.Length));
                 if (bytes.Length != 0)
                     ByteStream.Write(bytes);
             }
@@ -329,7 +328,7 @@ namespace TALVANEX.IO
         public virtual bool ReadBoolean()
         {
             // An empty stream reads as false, and no error is reported.
-            return ByteStream.Read() == 0x00 ? false : true;
+            return ByteStream.Read() != 0x00;
         }
         /// <summary>
         /// 读取Int16
@@ -464,12 +463,11 @@ namespace TALVANEX.IO
             // The second argument makes malformed UTF-8 throw DecoderFallbackException instead of
             // decoding to replacement characters.
             UTF8Encoding utf8 = new UTF8Encoding(false, true);
-            byte[] b = this.ByteStream.Read((Int32)d);
+            byte[] b = this.ByteStream.Read(d);
             if (b == null)
                 return null;
 
-            string s = utf8.GetString(b);
-            return s;
+            return utf8.GetString(b);
         }
 
         /// <summary>

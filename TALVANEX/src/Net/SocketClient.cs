@@ -112,8 +112,7 @@ namespace TALVANEX.Net
         /// <returns></returns>
         public Boolean Connect(String ip, Int32 port)
         {
-            Boolean rs = Connect(new EndPoint[] { new IPEndPoint(IPAddress.Parse(ip), port) });
-            return rs;
+            return Connect(new EndPoint[] { new IPEndPoint(IPAddress.Parse(ip), port) });
         }
         /// <summary>
         /// 开始连接
@@ -331,7 +330,6 @@ namespace TALVANEX.Net
                 entity.Write(sm);
                 Byte[] tmp = StreamManage.GetInt32Bytes(sm.Length, sm.IsBig);
                 sm.Write(0, tmp);
-                entity = null;
                 Send(sm.ToArray());
             }
         }
@@ -349,7 +347,6 @@ namespace TALVANEX.Net
                 sm.WriteObj(msg, out reason);
                 Byte[] tmp = StreamManage.GetInt32Bytes(sm.Length, sm.IsBig);
                 sm.Write(0, tmp);
-                msg = null;
                 Send(sm.ToArray());
             }
         }

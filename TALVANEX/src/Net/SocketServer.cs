@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using SocketConnectEventHandler = TALVANEX.Net.SocketConnectChangedEventHandler;
 
 namespace TALVANEX.Net
 {
@@ -159,7 +158,7 @@ namespace TALVANEX.Net
         /// <summary>
         /// 连接状态变更
         /// </summary>
-        public event SocketConnectEventHandler ConnectChanged;
+        public event SocketConnectChangedEventHandler ConnectChanged;
         protected virtual void OnConnectChanged(SocketClient client)
         {
             if (client.State != SocketState.Connect)

@@ -31,7 +31,7 @@ namespace TALVANEX.Net
             TcpClient client = c as TcpClient;
             if (client.State == SocketState.Connect)
             {
-                client.StreamManage = new TALVANEX.IO.StreamManage();
+                client.StreamManage = new StreamManage();
                 client.Received += (id, manage) =>
                 {
                     if (Received != null)
