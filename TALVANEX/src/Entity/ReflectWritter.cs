@@ -174,12 +174,12 @@ namespace TALVANEX.Entity
                 // Every collection count is narrowed to Int16 before it is written, so the reader
                 // must expect a two-byte count. Convert.ToInt16 throws on counts above 32767, and
                 // the catch reports that as a failure.
-                object a = Convert.ToInt16(pro.GetType().GetProperty("Count").GetValue(pro, null));
+                object count = Convert.ToInt16(pro.GetType().GetProperty("Count").GetValue(pro, null));
 
                 // The count is written before the items so a reader knows how many entries follow.
                 // It needs no name of its own in the stream, because ConvertDataToByte writes only
                 // the value.
-                if (!ConvertDataToByte("ALCount", a, out errMsg))
+                if (!ConvertDataToByte("ALCount", count, out errMsg))
                     return false;
                 // Each element is written by its runtime type, not its declared type. A mixed
                 // ArrayList therefore writes mixed encodings, and the reader must know the element
@@ -273,11 +273,11 @@ namespace TALVANEX.Entity
                 // GetProperty therefore returns null, the call throws, and the catch reports it as
                 // a failure. WriteObj and GetClassType write enum properties as value types, so
                 // this method is not reached.
-                object pls = Convert.ToInt16(pro.GetType().GetProperty("Length").GetValue(pro, null));
+                object length = Convert.ToInt16(pro.GetType().GetProperty("Length").GetValue(pro, null));
                 //C#枚举类型/IEnumerable也是枚举类型
 
                 #region 列表转字节流
-                if (!ConvertDataToByte("EnumLength", pls, out errMsg))
+                if (!ConvertDataToByte("EnumLength", length, out errMsg))
                     return false;
                 foreach (var item in pro as IEnumerable)
                 {
@@ -364,11 +364,11 @@ namespace TALVANEX.Entity
                 // Array length is written as Int16, the same as the collection counts. Arrays
                 // longer than 32767 throw here. Elements of multi-dimensional arrays are written
                 // in flattened order, with only the total Length.
-                object pls = Convert.ToInt16(pro.GetType().GetProperty("Length").GetValue(pro, null));
+                object length = Convert.ToInt16(pro.GetType().GetProperty("Length").GetValue(pro, null));
                 //C#数组/IEnumerable也是列表类型
 
                 #region 列表转字节流
-                if (!ConvertDataToByte("ArrayLength", pls, out errMsg))
+                if (!ConvertDataToByte("ArrayLength", length, out errMsg))
                     return false;
                 foreach (var item in pro as IEnumerable)
                 {
@@ -452,10 +452,10 @@ namespace TALVANEX.Entity
                 // This reads Count by reflection, so it works on any type that has a public Count
                 // property. If there is no such property, the call throws and is caught as a
                 // failure.
-                object a = Convert.ToInt16(list.GetType().GetProperty("Count").GetValue(list, null));
+                object count = Convert.ToInt16(list.GetType().GetProperty("Count").GetValue(list, null));
 
                 #region 列表转字节流
-                if (!ConvertDataToByte("ListCount", a, out errMsg))
+                if (!ConvertDataToByte("ListCount", count, out errMsg))
                     return false;
                 foreach (object item in list as IEnumerable)
                 {
@@ -542,10 +542,10 @@ namespace TALVANEX.Entity
                 // A null list property throws here and is reported as a failure. An empty list
                 // writes only a count of 0. A null element of a string list is written as an
                 // empty string; a null element of any other type fails.
-                object a = Convert.ToInt16(pro.GetType().GetProperty("Count").GetValue(pro, null));
+                object count = Convert.ToInt16(pro.GetType().GetProperty("Count").GetValue(pro, null));
 
                 #region 列表转字节流
-                if (!ConvertDataToByte("ListCount", a, out errMsg))
+                if (!ConvertDataToByte("ListCount", count, out errMsg))
                     return false;
                 foreach (object item in pro as IEnumerable)
                 {
@@ -626,10 +626,10 @@ namespace TALVANEX.Entity
             errMsg = "GetEnumDictionaryType->";
             try
             {
-                object a = Convert.ToInt16(list.GetType().GetProperty("Count").GetValue(list, null));
+                object count = Convert.ToInt16(list.GetType().GetProperty("Count").GetValue(list, null));
 
                 #region 列表转字节流
-                if (!ConvertDataToByte("DictCount", a, out errMsg))
+                if (!ConvertDataToByte("DictCount", count, out errMsg))
                     return false;
                 foreach (object item in list as IEnumerable)
                 {
@@ -774,10 +774,10 @@ namespace TALVANEX.Entity
             try
             {
                 object pro = pi.GetValue(obj, null);    //数据特性
-                object a = Convert.ToInt16(pro.GetType().GetProperty("Count").GetValue(pro, null));
+                object count = Convert.ToInt16(pro.GetType().GetProperty("Count").GetValue(pro, null));
 
                 #region 列表转字节流
-                if (!ConvertDataToByte("DictCount", a, out errMsg))
+                if (!ConvertDataToByte("DictCount", count, out errMsg))
                     return false;
                 foreach (object item in pro as IEnumerable)
                 {

@@ -49,7 +49,7 @@ namespace TALVANEX.Net
         /// <param name="size">文件块大小</param>
         public TcpClient(int size = 1)
         {
-            StreamManage = new TALVANEX.IO.StreamManage();
+            StreamManage = new StreamManage();
             ChunkSize = size;
             ConnectChanged += TcpClient_ConnectChanged;
         }
@@ -71,7 +71,7 @@ namespace TALVANEX.Net
             String name = fullPath.Substring(Math.Max(fullPath.LastIndexOf("/"), fullPath.LastIndexOf("\\")) + 1);
             SendFile(fullPath, name, relativePath);
         }
-        Object ob = new Object();
+        Object sendFileLock = new Object();
         /// <summary>
         /// 发送文件
         /// </summary>
@@ -80,7 +80,7 @@ namespace TALVANEX.Net
         /// <param name="relativePath"></param>
         public void SendFile(String fullPath, String fileName, String relativePath)
         {
-            lock (ob)
+            lock (sendFileLock)
             {
                 Byte[] buff = new Byte[ChunkSize * 1024000];
                 // 打开文件，建立FileStream对象fsr
@@ -153,13 +153,13 @@ namespace TALVANEX.Net
                         break;
                     }
                     Int32 msgId = StreamManage.ReadHeadInt32(ref invalid, ref hLen);
-                    Byte[] data1 = StreamManage.Read(dataLen - hLen);
+                    Byte[] body = StreamManage.Read(dataLen - hLen);
 
-                    if (data1 == null)
+                    if (body == null)
                         continue;
 
                     // 开始处理消息
-                    ReflectReader manage = new ReflectReader(data1);
+                    ReflectReader manage = new ReflectReader(body);
 
                     // Handled here, in arrival order, so that the chunks of a file are written in turn.
                     FileReceive(msgId, manage);
@@ -188,10 +188,10 @@ namespace TALVANEX.Net
 
         Dictionary<String, FileWriter> fileWriterMap = new Dictionary<string, FileWriter>();
 
-        Object obj = new Object();
+        Object fileReceiveLock = new Object();
         private void FileReceive(Int32 msgId, ReflectReader manage)
         {
-            lock (obj)
+            lock (fileReceiveLock)
             {
                 if (msgId == -1)
                 {
