@@ -233,11 +233,11 @@ namespace Evraro.Updater
                 // the five attributes throws, and the catch ends the loop.
                 foreach (XmlNode xmlNodeFile in xmlNodeList)
                 {
-                    tempFileItem.Name = xmlNodeFile.Attributes["Key"].Value.ToString();
-                    tempFileItem.Version = xmlNodeFile.Attributes["Version"].Value.ToString();
+                    tempFileItem.Name = xmlNodeFile.Attributes["Key"].Value;
+                    tempFileItem.Version = xmlNodeFile.Attributes["Version"].Value;
                     tempFileItem.Date = Convert.ToDateTime(xmlNodeFile.Attributes["Date"].Value);
                     tempFileItem.Size = Convert.ToDouble(xmlNodeFile.Attributes["Size"].Value);
-                    tempFileItem.Md5 = xmlNodeFile.Attributes["MD5"].Value.ToString();
+                    tempFileItem.Md5 = xmlNodeFile.Attributes["MD5"].Value;
                     newFileItems.Add(tempFileItem);
                 }
             }
@@ -307,14 +307,14 @@ namespace Evraro.Updater
             catch (Exception e)
             {
                 SysLog.WriteLog("GetFilesFromXml", "Failed, Error:" + e.Message);
-                return filesList; ;
+                return filesList;
             }
 
             XmlNodeList xmlNodeList = xmlDocument.SelectNodes("Evraro/File");
 
             foreach (XmlNode item in xmlNodeList)
             {
-                filesList.Add(item.Attributes["Key"].Value.ToString());
+                filesList.Add(item.Attributes["Key"].Value);
             }
 
             return filesList;
@@ -349,7 +349,6 @@ namespace Evraro.Updater
             catch (Exception e)
             {
                 SysLog.WriteLog("GetFilesFromDir", "Failed, Error:" + e.ToString());
-                filesList = null;
                 return null;
             }
 
@@ -392,7 +391,6 @@ namespace Evraro.Updater
             catch (Exception e)
             {
                 SysLog.WriteLog("GetFilesFromDir", "Failed, Error:" + e.ToString());
-                filesList = null;
                 return null;
             }
 
@@ -551,7 +549,7 @@ namespace Evraro.Updater
             MemoryStream tempStream = new MemoryStream();
             while ((b = theStream.ReadByte()) != -1)
             {
-                tempStream.WriteByte(((byte)b));
+                tempStream.WriteByte((byte)b);
             }
             return tempStream.ToArray();
         }
@@ -590,7 +588,7 @@ namespace Evraro.Updater
                         string aimFilePath = aimPath + Path.GetFileName(file);
                         File.Copy(file, aimFilePath, true);
                         File.Delete(file);
-                        if (writeTiem) new FileInfo(aimFilePath).LastWriteTime = System.DateTime.Now;
+                        if (writeTiem) new FileInfo(aimFilePath).LastWriteTime = DateTime.Now;
                     }
                 }
 
@@ -749,10 +747,8 @@ namespace Evraro.Updater
                 {
 
                     long totalSize = fsIn.Length;
-                    int totalSize_int = (int)totalSize;
                     byte[] buffer = new byte[BUFFER_SIZE];
                     int readBytes = -1;
-                    int totalRead = 0;
                     //加密文件  先写IV
                     byte[] ivBytes = GenerateRandomBytes(16);
                     byte[] saltBytes = GenerateRandomBytes(16);
@@ -780,7 +776,6 @@ namespace Evraro.Updater
                             {
                                 cout.Write(buffer, 0, readBytes);
                                 chash.Write(buffer, 0, readBytes);
-                                totalRead += readBytes;
                             }
                             // chash is closed before hasher.Hash is read, because the hash is
                             // final only once that stream completes the transform.
@@ -817,11 +812,9 @@ namespace Evraro.Updater
             {
                 using (FileStream fsOut = File.Create(outFile))
                 {
-                    int size = (int)fsIn.Length;
                     byte[] buffer = new byte[BUFFER_SIZE];
                     int readBytes = -1;
                     int totalRead = 0;
-                    int offset = 0;
 
                     //将加密时写入的IV读出
                     byte[] ivBytes = new byte[16];
@@ -832,7 +825,6 @@ namespace Evraro.Updater
 
                     SymmetricAlgorithm sma = CreateRijndael(password, saltBytes);
                     sma.IV = ivBytes;
-                    offset = 16 + 16;
                     long totalSize = -1;
 
                     HashAlgorithm hasher = SHA256.Create();
@@ -861,7 +853,6 @@ namespace Evraro.Updater
                                 readBytes = cin.Read(buffer, 0, buffer.Length);
                                 fsOut.Write(buffer, 0, readBytes);
                                 chash.Write(buffer, 0, readBytes);
-                                offset += readBytes;
                                 totalRead += readBytes;
                             }
 
@@ -870,7 +861,6 @@ namespace Evraro.Updater
                                 readBytes = cin.Read(buffer, 0, (int)slack);
                                 fsOut.Write(buffer, 0, readBytes);
                                 chash.Write(buffer, 0, readBytes);
-                                offset += readBytes;
                                 totalRead += readBytes;
                             }
 
