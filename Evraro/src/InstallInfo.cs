@@ -27,9 +27,9 @@ namespace Evraro
 
             NetVer = 0f;
             RegistryKey root = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP", false);
-            foreach (string value in root.GetSubKeyNames())
+            foreach (string keyName in root.GetSubKeyNames())
             {
-                switch (value)
+                switch (keyName)
                 {
                     case "v2.0.50727":
                     case "v3.0":
@@ -45,8 +45,8 @@ namespace Evraro
                     case "v6.5":
                         // Takes at most three characters after the v, so v2.0.50727 gives 2.0,
                         // v4.5 gives 4.5 and v4 gives 4.
-                        int len=value.Length>4?3:value.Length-1;
-                        NetVer = Math.Max(NetVer, float.Parse(value.Substring(1, len), CultureInfo.InvariantCulture));
+                        int len=keyName.Length>4?3:keyName.Length-1;
+                        NetVer = Math.Max(NetVer, float.Parse(keyName.Substring(1, len), CultureInfo.InvariantCulture));
                         break;
                 }
             }
